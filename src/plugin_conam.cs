@@ -631,7 +631,7 @@ namespace plugins
                 Directory.CreateDirectory(url);
             }
 
-            var url_arquivo = url + "\\" + envio.Arquivo.Trim();// Nome do arquivo (podendo criar uma lógica para cada conjunto de arquivos)
+            var url_arquivo = Path.Combine(url, envio.Arquivo.Trim());// Nome do arquivo (podendo criar uma lógica para cada conjunto de arquivos)
 
             // Only adds ".txt" when no dot appears anywhere in the combined path string, including
             // the folder part.

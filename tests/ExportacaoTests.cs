@@ -1,0 +1,104 @@
+using nfsecomum;
+using nfsetipos;
+using plugins;
+using System;
+using System.Globalization;
+using System.IO;
+using Xunit;
+
+namespace tests
+{
+    public class ExportacaoTests
+    {
+        readonly IPluginSolucao plugin = new plugin_conam();
+
+        public ExportacaoTests()
+        {
+            // The host runs in pt-BR, and the file's numbers follow the current culture.
+            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+        }
+
+        internal static Rps NovoRps(decimal valorServicos, decimal valorIss, int issRetido)
+        {
+            return new Rps
+            {
+                InfDeclaracaoPrestacaoServico = new InfDeclaracaoPrestacaoServico
+                {
+                    Rps = new InfRps { DataEmissao = new DateTime(2021, 8, 20) },
+                    OptanteSimplesNacional = 2,
+                    Servico = new Servico
+                    {
+                        IssRetido = issRetido,
+                        ExigibilidadeISS = 1,
+                        CodigoMunicipio = 3550308,
+                        Valores = new Valores { ValorServicos = valorServicos, ValorIss = valorIss }
+                    }
+                }
+            };
+        }
+
+        internal static Tomador NovoTomador(string documento, ItemChoiceType tipo)
+        {
+            return new Tomador
+            {
+                RazaoSocial = "CLIENTE",
+                IdentificacaoTomador = new IdentificacaoTomador { CpfCnpj = new tcCpfCnpj { Item = documento, ItemElementName = tipo } }
+            };
+        }
+
+        internal static BeltaroEnviarLoteRpsEnvio NovoLote(params Rps[] lista)
+        {
+            var complementos = new ComplementoRps[lista.Length];
+            for (int i = 0; i < lista.Length; i++)
+                complementos[i] = new ComplementoRps { IdentificacaoRps = new IdentificacaoRps { Numero = (i + 1).ToString(), Serie = "A", Tipo = 1 }, NomeMunicipioTomador = "MUN" + (i + 1) };
+            return new BeltaroEnviarLoteRpsEnvio
+            {
+                Arquivo = "lote" + Guid.NewGuid().ToString("N"),
+                ComplementoLote = new ComplementoLote
+                {
+                    NomeMunicipioPrestador = "SAO PAULO",
+                    DadosPrestador = new DadosPrestador
+                    {
+                        IdentificacaoPrestador = new IdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = "12345678000195" } },
+                        Endereco = new tcEndereco { Endereco = "AV PAULISTA", Numero = "1000", Complemento = "CJ 12", Bairro = "BELA VISTA", Cep = "01310100", Uf = "SP", CodigoMunicipio = 3550308 }
+                    }
+                },
+                ComplementoRps = complementos,
+                EnviarLoteRpsEnvio = new EnviarLoteRpsEnvio { LoteRps = new LoteRps { ListaRps = lista } }
+            };
+        }
+
+        /// Exports the batch into the folder RetornaURLs gives and returns the file's lines.
+        internal string[] Exporta(BeltaroEnviarLoteRpsEnvio envio)
+        {
+            string producao = "", homologacao = "", resposta = "";
+            plugin.RetornaURLs(ref producao, ref homologacao);
+            plugin.BeltaroEnviarLoteRps(envio, producao, null, ref resposta);
+            string arquivo = Path.Combine(producao, envio.Arquivo + ".txt");
+            Assert.Contains("<Codigo>00</Codigo>", resposta);
+            var linhas = File.ReadAllLines(arquivo);
+            File.Delete(arquivo);
+            return linhas;
+        }
+
+        [Fact]
+        public void ExportaCabecalhoDetalhesImpostosERodape()
+        {
+            var retido = NovoRps(1000m, 50m, 1);
+            retido.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorPis = 6.5m;
+            retido.InfDeclaracaoPrestacaoServico.Tomador = NovoTomador("1234567000195", ItemChoiceType.CpfCnpj_Cnpj);
+            var normal = NovoRps(400m, 20m, 2);
+            normal.InfDeclaracaoPrestacaoServico.Tomador = NovoTomador("1234567890", ItemChoiceType.CpfCnpj_Cpf);
+
+            Assert.Equal(new[]
+            {
+                "10|12345678000195|20/08/2021|20/08/2021|1|||2.00",
+                "20|RPS|1|A|20/08/2021|SIM|||0000000001000,00|0,00|Pis: 6,50  |0000000001000,00|0,00|0,00|0000000000050,00|01234567000195|CLIENTE|RUA|||||MUN1||||||AV PAULISTA|1000|CJ 12|BELA VISTA|SAO PAULO|SP|01310100|||",
+                "30|ISS|5,00|0000050,00",
+                "30|PIS|0,65|0000006,50",
+                "20|RPS|2|A|20/08/2021|NAO|||0000000000400,00|0,00||0000000000400,00|0,00|0000000000020,00|0,00|01234567890|CLIENTE|RUA|||||MUN2||||||AV PAULISTA|1000|CJ 12|BELA VISTA|SAO PAULO|SP|01310100|||",
+                "90|2|0000000001400,00|0000000000020,00|0,00|0000000000050,00|2|0000000000056,50",
+            }, Exporta(NovoLote(retido, normal)));
+        }
+    }
+}
