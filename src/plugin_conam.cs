@@ -113,9 +113,9 @@ namespace plugins
         /// Método para formatar os CNPJ da NFe (colocação dos zeros na frente)
         public static string EditaCnpj(string buf)
         {
-            // Only slashes and dots are removed. Any other character stays and counts toward the
-            // 14-digit length.
-            buf = buf.Replace("/", "").Replace(".", "");
+            // Only slashes, dots and hyphens are removed. Any other character stays and counts
+            // toward the 14-digit length.
+            buf = buf.Replace("/", "").Replace(".", "").Replace("-", "");
             String addZeros = "00000000000000";
             if (buf.Length < 14) buf = addZeros.Substring(0, 14 - buf.Length) + buf;
             return buf;
@@ -127,7 +127,7 @@ namespace plugins
             // A null or blank phone gives an empty field instead of failing the conversion below.
             if (string.IsNullOrWhiteSpace(buf)) return "";
             string fone = buf.Trim();
-            fone = fone.Replace("(", "").Replace(")", "").Replace("-", "").Replace(".", "");
+            fone = fone.Replace("(", "").Replace(")", "").Replace("-", "").Replace(".", "").Replace(" ", "");
             // Parsing as a number drops leading zeros, so "(011) 5555-1234" gives "1155551234".
             // Any character not stripped above, such as a letter, makes the conversion throw.
             return Convert.ToInt64(fone).ToString();
@@ -291,11 +291,16 @@ namespace plugins
                 cepEndPrestacao = envio.ComplementoLote.DadosPrestador.Endereco.Cep;
                 ufEndPrestacao = envio.ComplementoLote.DadosPrestador.Endereco.Uf;
 
-                // Cleared for each receipt so a receipt without a tomador does not reuse the
-                // previous one's name, document or registration.
+                // Cleared for each receipt so a receipt without a tomador, address, contact, rate
+                // or service item does not reuse the previous one's values.
                 razaoSocialTomador = "";
                 docTomador = "";
                 inscMunicipalTomador = "";
+                codServ = discriminalServico = "";
+                aliqISS = "0,00";
+                enderecoTomador = numEndResTomador = complementoTomador = bairroTomador = "";
+                nomeMunicipioTomador = ufEndTomador = cepEndTomador = foneTomador = emailTomador = "";
+                tipoLogradLocPrest = "";
                 if (infRps.Tomador != null)
                 {
                     razaoSocialTomador = infRps.Tomador.RazaoSocial;
@@ -633,9 +638,9 @@ namespace plugins
 
             var url_arquivo = Path.Combine(url, envio.Arquivo.Trim());// Nome do arquivo (podendo criar uma lógica para cada conjunto de arquivos)
 
-            // Only adds ".txt" when no dot appears anywhere in the combined path string, including
-            // the folder part.
-            if(!url_arquivo.Contains("."))
+            // Adds ".txt" only when the file's own name has no extension; dots in the folder part
+            // do not count.
+            if(!Path.HasExtension(url_arquivo))
             {
                 url_arquivo += ".txt";
             }

@@ -4,6 +4,7 @@ using plugins;
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace tests
@@ -99,6 +100,58 @@ namespace tests
                 "20|RPS|2|A|20/08/2021|NAO|||0000000000400,00|0,00||0000000000400,00|0,00|0000000000020,00|0,00|01234567890|CLIENTE|RUA|||||MUN2||||||AV PAULISTA|1000|CJ 12|BELA VISTA|SAO PAULO|SP|01310100|||",
                 "90|2|0000000001400,00|0000000000020,00|0,00|0000000000050,00|2|0000000000056,50",
             }, Exporta(NovoLote(retido, normal)));
+        }
+
+        // Registro20: a receipt reuses nothing of the one before it.
+        [Fact]
+        public void RpsSemTomadorAliquotaOuItemNaoHerdaOsDoAnterior()
+        {
+            var completo = NovoRps(1000m, 50m, 2);
+            var servico = completo.InfDeclaracaoPrestacaoServico.Servico;
+            servico.Valores.Aliquota = 5m;
+            servico.Valores.AliquotaSpecified = true;
+            servico.ItemListaServico = "1.07";
+            servico.Discriminacao = "SUPORTE";
+            servico.CodigoMunicipio = 3509502;
+            var tomador = completo.InfDeclaracaoPrestacaoServico.Tomador = NovoTomador("1234567890", ItemChoiceType.CpfCnpj_Cpf);
+            tomador.Endereco = new tcEndereco { Endereco = "RUA B", Numero = "2", Bairro = "CENTRO", Cep = "13010000", Uf = "SP" };
+            tomador.Contato = new Contato { Telefone = "1932324455", Email = "a@b.c" };
+
+            Assert.Equal("20|RPS|2|A|20/08/2021|NAO|||0000000000400,00|0,00||0000000000400,00|0,00|0000000000020,00|0,00|||RUA|||||||||||AV PAULISTA|1000|CJ 12|BELA VISTA|SAO PAULO|SP|01310100|||",
+                Exporta(NovoLote(completo, NovoRps(400m, 20m, 2)))[2]);
+        }
+
+        // Tomador: document and phone lose their marks.
+        [Fact]
+        public void EditaCnpjRetiraOHifen()
+        {
+            Assert.Equal("12345678000195", plugin_conam.EditaCnpj("12.345.678/0001-95"));
+        }
+
+        [Fact]
+        public void EditaTelefoneRetiraOEspaco()
+        {
+            Assert.Equal("1155551234", new plugin_conam().EditaTelefone("(011) 5555-1234"));
+        }
+
+        // File name: ".txt" only when the file's own name has no extension.
+        [Fact]
+        public void PastaComPontoNaoImpedeAExtensao()
+        {
+            string pasta = "saida" + Guid.NewGuid().ToString("N") + ".nfse", resposta = "";
+            try
+            {
+                var envio = NovoLote(NovoRps(400m, 20m, 2));
+                envio.Arquivo = "lote1";
+                plugin.BeltaroEnviarLoteRps(envio, pasta, null, ref resposta);
+                envio.Arquivo = "lote1.csv";
+                plugin.BeltaroEnviarLoteRps(envio, pasta, null, ref resposta);
+                Assert.Equal(new[] { "lote1.csv", "lote1.txt" }, Array.ConvertAll(Directory.GetFiles(pasta), f => Path.GetFileName(f)).OrderBy(f => f));
+            }
+            finally
+            {
+                Directory.Delete(pasta, true);
+            }
         }
     }
 }
