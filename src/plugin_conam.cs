@@ -388,8 +388,10 @@ namespace plugins
                 {
 
                     // A CNPJ is padded to 14 digits and anything else is treated as a CPF and
-                    // padded to 11.
-                    if (infRps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.CpfCnpj_Cnpj)
+                    // padded to 11. A tomador without identification leaves the document blank.
+                    if (infRps.Tomador.IdentificacaoTomador == null || infRps.Tomador.IdentificacaoTomador.CpfCnpj == null)
+                        docTomador = "";
+                    else if (infRps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.CpfCnpj_Cnpj)
                         docTomador = EditaCnpj(infRps.Tomador.IdentificacaoTomador.CpfCnpj.Item);
                     else
                         docTomador = EditaCpf(infRps.Tomador.IdentificacaoTomador.CpfCnpj.Item);
@@ -658,10 +660,12 @@ namespace plugins
 
             // The header must be written first. Registro20 writes the details, their tax lines and
             // the footer, so nothing may be written after it.
-            StreamWriter txt = new StreamWriter(url_arquivo);
-            Registro10(txt, envio);
-            Registro20(txt, envio);
-            txt.Close();
+            // The writer is closed even when a record throws, so the file is not left locked.
+            using (StreamWriter txt = new StreamWriter(url_arquivo))
+            {
+                Registro10(txt, envio);
+                Registro20(txt, envio);
+            }
 
             resposta = "<EnviarLoteRpsResposta>"
            + "<ListaMensagemRetorno>"

@@ -223,6 +223,16 @@ namespace tests
             Assert.Equal("EXTERIOR", campos[22]);
         }
 
+        [Fact]
+        public void TomadorSemIdentificacaoDeixaODocumentoEmBranco()
+        {
+            var rps = NovoRps(100m, 5m, 2);
+            rps.InfDeclaracaoPrestacaoServico.Tomador = new Tomador { RazaoSocial = "CLIENTE" };
+            var campos = Exporta(NovoLote(rps))[1].Split('|');
+            Assert.Equal("", campos[15]);
+            Assert.Equal("CLIENTE", campos[16]);
+        }
+
         // Tomador: document and phone lose their marks.
         [Fact]
         public void EditaCnpjRetiraOHifen()
