@@ -267,8 +267,8 @@ namespace plugins
 
             decimal valorServicos;
 
-            int pai = 0;
-            decimal paiVlrCont = 0;
+            int qtdeRegs30 = 0;
+            decimal vlrTotalTributos = 0;
 
             for (int i = 0; i < envio.EnviarLoteRpsEnvio.LoteRps.ListaRps.Length; i++)
             {
@@ -562,48 +562,48 @@ namespace plugins
                     Registro30(txt, "ISS", aliq, valor(valores.ValorIss, "tributovalor"));
                     // These counters span the whole batch and feed the footer's type 30 count and
                     // tax total, so they must grow exactly once per Registro30 call.
-                    pai += 1;
-                    paiVlrCont += valores.ValorIss;
+                    qtdeRegs30 += 1;
+                    vlrTotalTributos += valores.ValorIss;
                 }
                 //PIS,COFINS,CSLL,IR,INSS
                 if (valores.ValorPis > 0)
                 {
                     aliq = calculaAliquota(valorServicos, valores.ValorPis);
                     Registro30(txt, "PIS", aliq, valor(valores.ValorPis, "tributovalor"));
-                    pai += 1;
-                    paiVlrCont += valores.ValorPis;
+                    qtdeRegs30 += 1;
+                    vlrTotalTributos += valores.ValorPis;
                 }
                 if (valores.ValorCofins > 0)
                 {
                     aliq = calculaAliquota(valorServicos, valores.ValorCofins);
                     Registro30(txt, "COFINS", aliq, valor(valores.ValorCofins, "tributovalor"));
-                    pai += 1;
-                    paiVlrCont += valores.ValorCofins;
+                    qtdeRegs30 += 1;
+                    vlrTotalTributos += valores.ValorCofins;
                 }
                 if (valores.ValorCsll > 0)
                 {
                     aliq = calculaAliquota(valorServicos, valores.ValorCsll);
                     Registro30(txt, "CSLL", aliq, valor(valores.ValorCsll, "tributovalor"));
-                    pai += 1;
-                    paiVlrCont += valores.ValorCsll;
+                    qtdeRegs30 += 1;
+                    vlrTotalTributos += valores.ValorCsll;
                 }
                 if (valores.ValorIr > 0)
                 {
                     aliq = calculaAliquota(valorServicos, valores.ValorIr);
                     Registro30(txt, "IR", aliq, valor(valores.ValorIr, "tributovalor"));
-                    pai += 1;
-                    paiVlrCont += valores.ValorIr;
+                    qtdeRegs30 += 1;
+                    vlrTotalTributos += valores.ValorIr;
                 }
                 if (valores.ValorInss > 0)
                 {
                     aliq = calculaAliquota(valorServicos, valores.ValorInss);
                     Registro30(txt, "INSS", aliq, valor(valores.ValorInss, "tributovalor"));
-                    pai += 1;
-                    paiVlrCont += valores.ValorInss;
+                    qtdeRegs30 += 1;
+                    vlrTotalTributos += valores.ValorInss;
                 }
             }
             //Rodape
-            Registro90(txt, qtdeRegs, valor(vlrTotalNfsAcum, "valor"), valor(vlrTotalIssNotasInformadas, "valor"), valor(vlrTotalIssRetidoTomador, "valor"), pai, valor(paiVlrCont, "valor"));
+            Registro90(txt, qtdeRegs, valor(vlrTotalNfsAcum, "valor"), valor(vlrTotalIssNotasInformadas, "valor"), valor(vlrTotalIssRetidoTomador, "valor"), qtdeRegs30, valor(vlrTotalTributos, "valor"));
         }
 
         /// Gerar Registro 30 (Impostos)
