@@ -227,7 +227,7 @@ namespace plugins
             var dataEmissao = "";
             var issRetidoTomador = "NAO";
             var codServ = "";
-            var discriminalServico = "";
+            var discriminacaoServico = "";
             var vlrTotal = "0,00";
             var vlrTotalDeducoes = "0,00";
             var tributos = "";
@@ -296,7 +296,7 @@ namespace plugins
                 razaoSocialTomador = "";
                 docTomador = "";
                 inscMunicipalTomador = "";
-                codServ = discriminalServico = "";
+                codServ = discriminacaoServico = "";
                 aliqISS = "0,00";
                 enderecoTomador = numEndResTomador = complementoTomador = bairroTomador = "";
                 nomeMunicipioTomador = ufEndTomador = cepEndTomador = foneTomador = emailTomador = "";
@@ -381,7 +381,7 @@ namespace plugins
                 if (envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico != null)
                 {
                     codServ = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
-                    discriminalServico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Discriminacao;
+                    discriminacaoServico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Discriminacao;
                 }
 
                 if (infRps.Tomador != null)
@@ -546,9 +546,9 @@ namespace plugins
 
                 // Logs the same text as the detail line written just below, so the two must be
                 // kept in step.
-                Log.WriteLine($"JJ1: {tipo}{delimitador}{tipoRPS}{delimitador}{numeroRPS}{delimitador}{serieRPS}{delimitador}{dataEmissao}{delimitador}{issRetidoTomador}{delimitador}{codServ}{delimitador}{discriminalServico}{delimitador}{vlrTotal}{delimitador}{vlrTotalDeducoes}{delimitador}{tributos}{delimitador}{vlrServicos}{delimitador}{aliqISS}{delimitador}{vlrISSNormal}{delimitador}{vlrISSRetido}{delimitador}{docTomador}{delimitador}{razaoSocialTomador}{delimitador}{tipoLogradouroTomador}{delimitador}{enderecoTomador}{delimitador}{numEndResTomador}{delimitador}{complementoTomador}{delimitador}{bairroTomador}{delimitador}{nomeMunicipioTomador}{delimitador}{ufEndTomador}{delimitador}{cepEndTomador}{delimitador}{foneTomador}{delimitador}{inscMunicipalTomador}{delimitador}{tipoLogradLocPrest}{delimitador}{enderecoLocalPrestacao}{delimitador}{numEndResPrestacao}{delimitador}{complementoPrestacao}{delimitador}{bairroLocalPrestacao}{delimitador}{nomeMunicipioPrestacao}{delimitador}{ufEndPrestacao}{delimitador}{cepEndPrestacao}{delimitador}{emailTomador}{delimitador}{reservado1}{delimitador}{reservado2}");
+                Log.WriteLine($"JJ1: {tipo}{delimitador}{tipoRPS}{delimitador}{numeroRPS}{delimitador}{serieRPS}{delimitador}{dataEmissao}{delimitador}{issRetidoTomador}{delimitador}{codServ}{delimitador}{discriminacaoServico}{delimitador}{vlrTotal}{delimitador}{vlrTotalDeducoes}{delimitador}{tributos}{delimitador}{vlrServicos}{delimitador}{aliqISS}{delimitador}{vlrISSNormal}{delimitador}{vlrISSRetido}{delimitador}{docTomador}{delimitador}{razaoSocialTomador}{delimitador}{tipoLogradouroTomador}{delimitador}{enderecoTomador}{delimitador}{numEndResTomador}{delimitador}{complementoTomador}{delimitador}{bairroTomador}{delimitador}{nomeMunicipioTomador}{delimitador}{ufEndTomador}{delimitador}{cepEndTomador}{delimitador}{foneTomador}{delimitador}{inscMunicipalTomador}{delimitador}{tipoLogradLocPrest}{delimitador}{enderecoLocalPrestacao}{delimitador}{numEndResPrestacao}{delimitador}{complementoPrestacao}{delimitador}{bairroLocalPrestacao}{delimitador}{nomeMunicipioPrestacao}{delimitador}{ufEndPrestacao}{delimitador}{cepEndPrestacao}{delimitador}{emailTomador}{delimitador}{reservado1}{delimitador}{reservado2}");
 
-                txt.WriteLine(tipo + delimitador + tipoRPS + delimitador + numeroRPS + delimitador + serieRPS + delimitador + dataEmissao + delimitador + issRetidoTomador + delimitador + codServ + delimitador + discriminalServico + delimitador + vlrTotal + delimitador + vlrTotalDeducoes + delimitador + tributos + delimitador + vlrServicos + delimitador + aliqISS + delimitador + vlrISSNormal + delimitador + vlrISSRetido + delimitador + docTomador + delimitador + razaoSocialTomador + delimitador + tipoLogradouroTomador + delimitador + enderecoTomador + delimitador + numEndResTomador + delimitador + complementoTomador + delimitador + bairroTomador + delimitador + nomeMunicipioTomador + delimitador + ufEndTomador + delimitador + cepEndTomador + delimitador + foneTomador + delimitador + inscMunicipalTomador + delimitador + tipoLogradLocPrest + delimitador + enderecoLocalPrestacao + delimitador + numEndResPrestacao + delimitador + complementoPrestacao + delimitador + bairroLocalPrestacao + delimitador + nomeMunicipioPrestacao + delimitador + ufEndPrestacao + delimitador + cepEndPrestacao + delimitador + emailTomador + delimitador + reservado1 + delimitador + reservado2);
+                txt.WriteLine(tipo + delimitador + tipoRPS + delimitador + numeroRPS + delimitador + serieRPS + delimitador + dataEmissao + delimitador + issRetidoTomador + delimitador + codServ + delimitador + discriminacaoServico + delimitador + vlrTotal + delimitador + vlrTotalDeducoes + delimitador + tributos + delimitador + vlrServicos + delimitador + aliqISS + delimitador + vlrISSNormal + delimitador + vlrISSRetido + delimitador + docTomador + delimitador + razaoSocialTomador + delimitador + tipoLogradouroTomador + delimitador + enderecoTomador + delimitador + numEndResTomador + delimitador + complementoTomador + delimitador + bairroTomador + delimitador + nomeMunicipioTomador + delimitador + ufEndTomador + delimitador + cepEndTomador + delimitador + foneTomador + delimitador + inscMunicipalTomador + delimitador + tipoLogradLocPrest + delimitador + enderecoLocalPrestacao + delimitador + numEndResPrestacao + delimitador + complementoPrestacao + delimitador + bairroLocalPrestacao + delimitador + nomeMunicipioPrestacao + delimitador + ufEndPrestacao + delimitador + cepEndPrestacao + delimitador + emailTomador + delimitador + reservado1 + delimitador + reservado2);
 
                 //(Registro 30) Impostos
                 var aliq = "0,00";
