@@ -106,7 +106,7 @@ namespace plugins
             buf = buf.Replace("-", "").Replace(".", "");
             String addZeros = "00000000000";
             if (buf.Length < 11) buf = addZeros.Substring(0, 11 - buf.Length) + buf;
-            return buf = addZeros.Substring(0, 11 - buf.Length) + buf;
+            return addZeros.Substring(0, 11 - buf.Length) + buf;
 
         }
 
